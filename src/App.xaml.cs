@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ralnenex
+{
+    public partial class App : Application
+    {
+    }
+}
