@@ -2175,7 +2175,11 @@ namespace ralnenex
                 }
 
                 // 印刷
-                printDialog.PrintVisual(PrintCanvasMake(pSize), this.Title);
+                Canvas cvP = PrintCanvasMake(pSize);
+                // ウインドウ外のCanvasなので、余白込みでレイアウトしてから渡す
+                cvP.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                cvP.Arrange(new Rect(cvP.DesiredSize));
+                printDialog.PrintVisual(cvP, this.Title);
             }
             
             reg_PreferLegacyPrintDialog_Delete();
