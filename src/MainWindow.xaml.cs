@@ -1838,12 +1838,14 @@ namespace ralnenex
             trgW_Select(trgW);
 
             gd_MouseRightButtunUp_Sub();
+            e.Handled = true;
         }
 
         // 表示コントロールエレメント上での右仲ボタンUp時
         private void GD_Cur_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
             gd_MouseRightButtunUp_Sub();
+            e.Handled = true;
         }
 
         private void gd_MouseRightButtunUp_Sub()
