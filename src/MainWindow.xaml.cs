@@ -204,9 +204,9 @@ namespace ralnenex
                 // The saved path is expected to end with a separator. The last character is
                 // dropped for the existence test, and the data folder name is appended to it
                 // directly.
-                if (!Directory.Exists(confFulePath.Substring(0, confFulePath.Length - 1)))
+                if (String.IsNullOrEmpty(confFulePath) || !Directory.Exists(confFulePath.Substring(0, confFulePath.Length - 1)))
                 {
-                    confFulePath = AppDomain.CurrentDomain.BaseDirectory.Substring(0, 3);  // もしパスが当該ドライブにない場合はドライブ直下にする
+                    confFulePath = AppDomain.CurrentDomain.BaseDirectory.Substring(0, 3);  // パスが空か当該ドライブにない場合はドライブ直下にする
                 }
             }
             else
@@ -580,8 +580,9 @@ namespace ralnenex
             }
 
             // Deletes every subfolder of the app data folder, including temp folders left by other
-            // runs. The current temp folder was already removed just above.
-            string[] tmpDirectories = Directory.GetDirectories(appdataPath);
+            // runs, unless another instance is running and still uses its own. The current temp
+            // folder was already removed just above.
+            string[] tmpDirectories = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName).Length > 1 ? new string[0] : Directory.GetDirectories(appdataPath);
             foreach (string F in tmpDirectories)
             {
                 Directory.Delete(F, true);
@@ -1052,7 +1053,15 @@ namespace ralnenex
             ofd.Filter = "ファイル(*.png,*.jpg,*.jpeg,*.bmp,*.gif)|*.png;*.jpg;*.jpeg;*.bmp;*.gif|PDF(*.pdf)|*.pdf|PNG(*.png)|*.png|JPEG(*.jpg)|*.jpg|JPEG(*.jpeg)|*.jpeg|BITMAP(*.bmp)|*.bmp|GIF(*.gif)|*.gif|すべてのファイル(*.*)|*.*";
             if (ofd.ShowDialog() == true)
             {
-                open_imgFile(ofd.FileName);
+                // 読めない画像(PDF等)はメッセージのみ
+                try
+                {
+                    open_imgFile(ofd.FileName);
+                }
+                catch
+                {
+                    MessageBox.Show("画像を読み込めませんでした");
+                }
             }
         }
 
@@ -1069,14 +1078,15 @@ namespace ralnenex
             File.Copy(imgfilePath, tmpFolder + "\\" + tempName);
 
             BitmapImage bitmap = new BitmapImage();
-            FileStream fs = File.OpenRead(tmpFolder + "\\" + tempName);
-            bitmap.BeginInit();
-            // OnLoad reads the whole image during EndInit, so the stream can be closed right away
-            // and the file can later be deleted or zipped.
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.StreamSource = fs;
-            bitmap.EndInit();
-            fs.Close();
+            using (FileStream fs = File.OpenRead(tmpFolder + "\\" + tempName))
+            {
+                bitmap.BeginInit();
+                // OnLoad reads the whole image during EndInit, so the stream can be closed right away
+                // and the file can later be deleted or zipped.
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.StreamSource = fs;
+                bitmap.EndInit();
+            }
 
             // New images start half the canvas width wide, with the height keeping the pixel
             // aspect ratio.
@@ -2580,13 +2590,24 @@ namespace ralnenex
         // 保存
         private void FileSave(string path)
         {
+            // 索引が書けない場合は元のファイルを残して中止
+            if (!indexFile_Create())
+                return;
+
             // The target is removed first because CreateFromDirectory throws if the archive
             // already exists.
             if (File.Exists(path))
                 File.Delete(path);
 
-            indexFile_Create();
-            tmp_Compression(path);
+            // 名前が空や使えない文字の場合など
+            try
+            {
+                tmp_Compression(path);
+            }
+            catch
+            {
+                MessageBox.Show("保存できませんでした");
+            }
         }
 
         // ファイルチェック
@@ -2609,7 +2630,8 @@ namespace ralnenex
         // zip圧縮
         private void tmp_Compression(string filePath)
         {
-            indexFile_Create();
+            if (!indexFile_Create())
+                return;
 
             // false leaves out the temp folder's name, so the index and images sit at the archive
             // root where tmp_Extract expects them.
@@ -2637,7 +2659,7 @@ namespace ralnenex
         }
 
         // 展開・圧縮用meiファイル作成
-        private void indexFile_Create()
+        private bool indexFile_Create()
         {
             // temporaryフォルダがない場合新規作成
             if (!Directory.Exists(tmpFolder))
@@ -2850,7 +2872,12 @@ namespace ralnenex
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                MessageBox.Show("保存できませんでした");
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
@@ -2929,12 +2956,13 @@ namespace ralnenex
                                     if (!File.Exists(tmpFolder + "\\" + msgs[5])) { break; }
 
                                     BitmapImage bitmap = new BitmapImage();
-                                    FileStream fs = File.OpenRead(tmpFolder + "\\" + msgs[5]);
-                                    bitmap.BeginInit();
-                                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                                    bitmap.StreamSource = fs;
-                                    bitmap.EndInit();
-                                    fs.Close();
+                                    using (FileStream fs = File.OpenRead(tmpFolder + "\\" + msgs[5]))
+                                    {
+                                        bitmap.BeginInit();
+                                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                                        bitmap.StreamSource = fs;
+                                        bitmap.EndInit();
+                                    }
 
                                     trgW = New_imgW(CV1, double.Parse(msgs[1]), double.Parse(msgs[2]), double.Parse(msgs[3]), double.Parse(msgs[4]), bitmap, msgs[5], double.Parse(msgs[14]));
 
@@ -2977,7 +3005,13 @@ namespace ralnenex
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                // 途中で読めなくなった場合は読めた分だけ表示して知らせる
+                trgW = null;
+                MessageBox.Show("ファイルの一部を読み込めませんでした");
+                return false;
+            }
 
             // Nothing is selected after a load, so the selection frame stays hidden.
             trgW = null;
