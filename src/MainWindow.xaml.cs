@@ -720,9 +720,9 @@ namespace ralnenex
             string[] str = (string[])e.Data.GetData(DataFormats.FileDrop, false);
             // Only the first dropped file is used. The extension decides between archive import
             // and image insertion.
-            string exe = Path.GetExtension(str[0]).ToLower();
+            string ext = Path.GetExtension(str[0]).ToLower();
 
-            if (exe == ".nspop")
+            if (ext == ".nspop")
             {
                 // The current design is discarded only after confirmation, and only when it has
                 // elements.
@@ -733,7 +733,7 @@ namespace ralnenex
                 tmp_Extract(str[0]);
                 indexFile_Load();
             }
-            if ((exe == ".png") || (exe == ".bmp") || (exe == ".jpg") || (exe == ".gif") || (exe == ".jpeg"))
+            if ((ext == ".png") || (ext == ".bmp") || (ext == ".jpg") || (ext == ".gif") || (ext == ".jpeg"))
             {
                 open_imgFile(str[0]);
             }
@@ -770,10 +770,10 @@ namespace ralnenex
 
         private void menu_Text_Click(object sender, RoutedEventArgs e)
         {
-            double iX = 25 * PperMM;
-            double iY = 10 * PperMM;
-            double wid = SV_Base.HorizontalOffset;
-            double hei = SV_Base.VerticalOffset;
+            double wid = 25 * PperMM;
+            double hei = 10 * PperMM;
+            double iX = SV_Base.HorizontalOffset;
+            double iY = SV_Base.VerticalOffset;
 
             string Text = "新規テキスト";
             string fntFam = this.FontFamily.ToString();
@@ -785,7 +785,7 @@ namespace ralnenex
             string visibility = ""; //Visible or Hidden
             string tag = "";
 
-            trgW = New_txtW(CV1, iX, iY, wid, hei, Text, fntFam, fntSize, visibility, tag, fntCol, fntBold, fntItal, 0);
+            trgW = New_txtW(CV1, wid, hei, iX, iY, Text, fntFam, fntSize, visibility, tag, fntCol, fntBold, fntItal, 0);
 
             timer1_Start();
 
