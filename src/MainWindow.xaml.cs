@@ -80,7 +80,7 @@ namespace ralnenex
         private Window subW;
         private Grid CopyW;
         private Grid GD_Cur = new Grid();
-        private System.Windows.Shapes.Rectangle RC_Cur = new Rectangle();
+        private Rectangle RC_Cur = new Rectangle();
         private Rectangle RC_CurH = new Rectangle();
         private Rectangle RC_CurV = new Rectangle();
         /// <summary>
@@ -271,11 +271,11 @@ namespace ralnenex
             const int m = 16;
             GD_File.Width = 320;
             GD_File.Height = SV_Base.ActualHeight - m * 2;
-            GD_File.Margin = new Thickness(m, ((Thickness)SV_Base.Margin).Top + m, 0, 0);
+            GD_File.Margin = new Thickness(m, SV_Base.Margin.Top + m, 0, 0);
             GD_File.HorizontalAlignment = HorizontalAlignment.Left;
             GD_Settings.Width = 320;
             GD_Settings.Height = SV_Base.ActualHeight - m * 2;
-            GD_Settings.Margin = new Thickness(0, ((Thickness)SV_Base.Margin).Top + m, m, 0);
+            GD_Settings.Margin = new Thickness(0, SV_Base.Margin.Top + m, m, 0);
             GD_Settings.HorizontalAlignment = HorizontalAlignment.Right;
         }
 
@@ -868,8 +868,6 @@ namespace ralnenex
             double y = trgW.Height;
             double tx = tb.ActualWidth;
             double ty = tb.ActualHeight;
-            tx = tb.ActualWidth;
-            ty = tb.ActualHeight;
 
             // Before layout ActualWidth/Height are 0, so the size is left unchanged rather than
             // divided by zero.
@@ -1723,9 +1721,9 @@ namespace ralnenex
             RC_CurV.Height = CV1.Height + 4;
             RC_CurV.Visibility = Visibility.Visible;
 
-            TB_trgInfo.Text = "位置 = ( " + string.Format("{0,6:F1}", (double)Canvas.GetLeft(gd) / PperMM)
-                + " , " + string.Format("{0,6:F1}", (double)Canvas.GetTop(gd) / PperMM) + ")  幅 = "
-                + string.Format("{0,6:F1}", (double)gd.Width / PperMM) + "  高 = " + string.Format("{0,6:F1}", (double)gd.Height / PperMM);
+            TB_trgInfo.Text = "位置 = ( " + string.Format("{0,6:F1}", Canvas.GetLeft(gd) / PperMM)
+                + " , " + string.Format("{0,6:F1}", Canvas.GetTop(gd) / PperMM) + ")  幅 = "
+                + string.Format("{0,6:F1}", gd.Width / PperMM) + "  高 = " + string.Format("{0,6:F1}", gd.Height / PperMM);
         }
 
         // time1.startの外出し
@@ -1814,7 +1812,7 @@ namespace ralnenex
         // オーバー座標の矯正
         private void OverCheck()
         {
-            if ((Canvas)trgW.Parent == CV1)
+            if (trgW.Parent == CV1)
             {
                 Point torg = new Point(Canvas.GetLeft(trgW), Canvas.GetTop(trgW));
 
@@ -2031,7 +2029,6 @@ namespace ralnenex
         // Z-Order移動
         private void trgW_ZOrder(int F)
         {
-            var tempV = trgW;
             // The element is removed before the index is taken, so Count then means the top
             // position and 0 means the bottom.
             CV1.Children.Remove(trgW);
@@ -2047,7 +2044,7 @@ namespace ralnenex
                     break;
             }
 
-            CV1.Children.Insert(n, tempV);
+            CV1.Children.Insert(n, trgW);
         }
 
         // オブジェクトの複製
@@ -2111,9 +2108,7 @@ namespace ralnenex
                 case "System.Windows.Shapes.Polygon":
                     Polygon pgn = (Polygon)tempElem;
 
-                    string pSnB = pgn.Tag.ToString();
-
-                    keko = pSnB.Split(',');
+                    keko = pgn.Tag.ToString().Split(',');
 
                     trgW = New_ShapeW(CV1, trgW.Width, trgW.Height, Canvas.GetLeft(trgW), Canvas.GetTop(trgW));
                     if (keko[0] != "0")
@@ -2145,7 +2140,7 @@ namespace ralnenex
             Grid gd = trgW;
 
             // Handlers are detached only for elements living on CV1.
-            if ((Canvas)trgW.Parent == CV1)
+            if (trgW.Parent == CV1)
             {
                 gd.MouseLeftButtonDown -= gd_MouseLeftButtonDown;
                 gd.MouseLeftButtonUp -= gd_MouseLeftButtonUp;
@@ -2373,8 +2368,7 @@ namespace ralnenex
                         break;
                     case "System.Windows.Shapes.Polygon":
                         Polygon pg = (Polygon)tempElem;
-                        string pSnB = pg.Tag.ToString();
-                        string[] keko = pSnB.Split(',');
+                        string[] keko = pg.Tag.ToString().Split(',');
                         if (keko[0] != "0")
                             Add_starW(gd2, gd2.Width, gd2.Height, pg.StrokeThickness, pg.Stroke.ToString(), pg.Fill.ToString(), double.Parse(keko[0]), double.Parse(keko[1]), Kaiten);
                         else
@@ -2802,7 +2796,6 @@ namespace ralnenex
                                 break;
                             case "System.Windows.Shapes.Polygon":
                                 Polygon pg = (Polygon)tempElem;
-                                string pSnB = pg.Tag.ToString();
                                 writer.WriteLine("System.Windows.Shapes.Polygon");
                                 writer.WriteLine(gd.Width.ToString());
                                 writer.WriteLine(gd.Height.ToString());
@@ -2811,7 +2804,7 @@ namespace ralnenex
                                 writer.WriteLine(pg.StrokeThickness.ToString());
                                 writer.WriteLine(pg.Stroke.ToString());
                                 writer.WriteLine(pg.Fill.ToString());
-                                writer.WriteLine(pSnB);
+                                writer.WriteLine(pg.Tag.ToString());
                                 writer.WriteLine("");
                                 writer.WriteLine("");
                                 writer.WriteLine("");
@@ -2976,8 +2969,7 @@ namespace ralnenex
                                     Add_ellW(trgW, trgW.Width, trgW.Height, double.Parse(msgs[5]), msgs[6], msgs[7], double.Parse(msgs[14]));
                                     break;
                                 case "System.Windows.Shapes.Polygon":
-                                    string pSnB = msgs[8];
-                                    string[] keko = pSnB.Split(',');
+                                    string[] keko = msgs[8].Split(',');
                                     trgW = New_ShapeW(CV1, double.Parse(msgs[1]), double.Parse(msgs[2]), double.Parse(msgs[3]), double.Parse(msgs[4]));
                                     if (keko[0] != "0")
                                         Add_starW(trgW, trgW.Width, trgW.Height, double.Parse(msgs[5]), msgs[6], msgs[7], double.Parse(keko[0]), double.Parse(keko[1]), double.Parse(msgs[14]));
