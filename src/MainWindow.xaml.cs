@@ -333,7 +333,7 @@ namespace ralnenex
             button_Leave_Sub(sender);
         }
 
-        //　ボタンフォーカス获得時
+        //　ボタンフォーカス獲得時
         private void button_GotFocus(object sender, RoutedEventArgs e)
         {
             button_Enter_Sub(sender);
@@ -2250,7 +2250,7 @@ namespace ralnenex
                         br.BorderBrush = new SolidColorBrush(Colors.White);
                         // The cut border is gray only when the paper is white or the
                         // near-transparent white; on any other background it is white.
-                        if(GD1.Background.ToString() == "#FFFFFFFF" || GD1.Background.ToString() == "#01FFFFFF")
+                        if(GD1.Background.ToString() == Colors.White.ToString() || GD1.Background.ToString() == transparentCol.ToString())
                         {
                             br.BorderBrush = new SolidColorBrush(Colors.Gray);
                         }
@@ -2263,10 +2263,10 @@ namespace ralnenex
 
                     cvL.Children.Add(cvQ);
 
-                    // Cells are placed at multiples of the cell size itself (3.58 * 96 = 343.68),
-                    // so neighbouring cards touch with no gap.
-                    Canvas.SetLeft(cvQ, (j * 3.58 * 96));
-                    Canvas.SetTop(cvQ, (i * 2.16 * 96));
+                    // Cells are placed at multiples of the cell size itself, so neighbouring cards
+                    // touch with no gap.
+                    Canvas.SetLeft(cvQ, (j * cvQ.Width));
+                    Canvas.SetTop(cvQ, (i * cvQ.Height));
                 }
             }
 
