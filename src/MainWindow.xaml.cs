@@ -2624,9 +2624,6 @@ namespace ralnenex
         // zip圧縮
         private void tmp_Compression(string filePath)
         {
-            if (!indexFile_Create())
-                return;
-
             // false leaves out the temp folder's name, so the index and images sit at the archive
             // root where tmp_Extract expects them.
             ZipFile.CreateFromDirectory(tmpFolder, filePath, System.IO.Compression.CompressionLevel.Optimal, false);
